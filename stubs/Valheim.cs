@@ -60,7 +60,8 @@ public class ObjectDB : MonoBehaviour
             shared.m_teleportable = item != "CopperOre";
             m_items.Add(prefab);
         }
-        m_StatusEffects.Add(new SE_Rested { name = "Rested", m_name = "$se_rested", m_ttl = 480f, m_icon = new Sprite { name = "Rested" } });
+        m_StatusEffects.Add(new SE_Rested
+            { name = "Rested", m_name = "$se_rested", m_ttl = 480f, m_icon = new Sprite { name = "Rested" } });
         m_StatusEffects.Add(new StatusEffect { name = "Wet", m_name = "$se_wet", m_ttl = 120f });
         new GameObject("fermenter").AddComponent<Fermenter>();
         new GameObject("piece_MeadCauldron").AddComponent<CraftingStation>();
