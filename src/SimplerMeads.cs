@@ -293,8 +293,7 @@ namespace SimplerMeads
                     new ConfigDescription("How many meads one fermented base produces. Applies on restart - the " +
                                           "fermenter is told this once, when the conversion is registered.",
                         new AcceptableValueRange<int>(1, 20), adminOnly()));
-                MeadBase captured = mead;
-                mead.Ingredients.SettingChanged += (_, __) => Recipes.ApplyToLive(captured, Logger);
+                mead.Ingredients.SettingChanged += (_, __) => Recipes.ApplyToLive(mead, Logger);
             }
 
             // Off by default: writes every noise with how loud it was and how far it
