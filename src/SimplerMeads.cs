@@ -208,7 +208,7 @@ namespace SimplerMeads
         private AssetBundle assets;
 
         private ConfigEntry<int> kvasirDuration;
-        private ConfigEntry<float> kvasirMultiplier;
+        private ConfigEntry<float> kvasirSkillGainBonus;
         private ConfigEntry<int> mimirDuration;
         private ConfigEntry<int> bifrostDuration;
         private ConfigEntry<int> softTreadDuration;
@@ -255,7 +255,7 @@ namespace SimplerMeads
 
             // The bonus is the game's own skill-raise modifier, added to the normal rate.
             // Set it to 0 and the tonic does nothing.
-            kvasirMultiplier = Config.Bind("Tonic of Kvasir", "SkillGainBonus", 2f,
+            kvasirSkillGainBonus = Config.Bind("Tonic of Kvasir", "SkillGainBonus", 2f,
                 new ConfigDescription("Extra skill experience, added to the normal rate. 2 means experience is gained " +
                                       "three times as fast; 0 disables the bonus.", new AcceptableValueRange<float>(0f, 5f),
                     adminOnly()));
@@ -492,7 +492,7 @@ namespace SimplerMeads
 
             SE_Stats kvasir = PrefabManager.Cache.GetPrefab<SE_Stats>("SMR_Exp_Buff");
             Bind(kvasirDuration, v => kvasir.m_ttl = v);
-            Bind(kvasirMultiplier, v => kvasir.m_raiseSkillModifier = v);
+            Bind(kvasirSkillGainBonus, v => kvasir.m_raiseSkillModifier = v);
 
             var mimir = PrefabManager.Cache.GetPrefab<StatusEffect>("SMR_Soft_Death");
             Bind(mimirDuration, v => mimir.m_ttl = v);
