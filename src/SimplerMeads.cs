@@ -663,7 +663,7 @@ namespace SimplerMeads
         // you off when drunk and refuses Wet for as long as it lasts.
         [HarmonyPatch(typeof(SEMan), "AddStatusEffect",
             new Type[] { typeof(StatusEffect), typeof(bool), typeof(int), typeof(float), typeof(short) })]
-        private static class HearthfireRefusesWet
+        private static class ComfortsAndHearthfire
         {
             private static bool Prefix(SEMan __instance, StatusEffect statusEffect, ref StatusEffect __result,
                 Character ___m_character)
