@@ -162,7 +162,11 @@ namespace Jotunn.Entities
         // English is the game's language here; other languages are kept out of it.
         public void AddTranslation(string language, Dictionary<string, string> tokens)
         {
-            foreach (KeyValuePair<string, string> token in tokens.Where(_ => language == "English"))
+            if (language != "English")
+            {
+                return;
+            }
+            foreach (KeyValuePair<string, string> token in tokens)
             {
                 Localization.instance.AddWord(token.Key, token.Value);
             }
