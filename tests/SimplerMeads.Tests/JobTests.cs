@@ -18,19 +18,6 @@ namespace SimplerMeads.Tests
             this.world = world;
         }
 
-        internal static readonly (string Prefab, string Bottle, string Section)[] Bases =
-        {
-            ("smr_base_kvasir", "smr_exp_buff", "Tonic of Kvasir"),
-            ("smr_base_mimir", "smr_no_skill_buff", "Mead of Mimir"),
-            ("smr_base_bifrost", "smr_teleport_anything", "Bifrost Mead"),
-            ("smr_base_soft_tread", "smr_silent", "Soft Tread Mead"),
-            ("smr_base_hearthfire", "smr_warm_buff", "Hearthfire Mead"),
-            ("smr_base_comforts", "smr_rested_buff", "Comforts of Home")
-        };
-
-        internal static string Resources(string basePrefab) => string.Join(",", ObjectDB.instance.m_recipes
-            .Single(r => r.m_item == Item(basePrefab)).m_resources.Select(r => $"{r.m_resItem.name}:{r.m_amount}"));
-
         [Fact]
         public void Load_WritesEveryEntryUnderItsSection_AndRegistersEffectsAndBottles()
         {

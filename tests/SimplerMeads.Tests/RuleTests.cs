@@ -1,5 +1,4 @@
 using Xunit;
-using static SimplerMeads.Tests.JobTests;
 using static SimplerMeads.Tests.World;
 
 namespace SimplerMeads.Tests

@@ -13,10 +13,17 @@ namespace SimplerMeads.Tests
     // starts, one frame passes. The config file starts as a user left it, with one value edited.
     public sealed class World
     {
-        public static readonly string[] Bottles =
+        public static readonly (string Prefab, string Bottle, string Section)[] Bases =
         {
-            "smr_exp_buff", "smr_no_skill_buff", "smr_teleport_anything", "smr_silent", "smr_warm_buff", "smr_rested_buff"
+            ("smr_base_kvasir", "smr_exp_buff", "Tonic of Kvasir"),
+            ("smr_base_mimir", "smr_no_skill_buff", "Mead of Mimir"),
+            ("smr_base_bifrost", "smr_teleport_anything", "Bifrost Mead"),
+            ("smr_base_soft_tread", "smr_silent", "Soft Tread Mead"),
+            ("smr_base_hearthfire", "smr_warm_buff", "Hearthfire Mead"),
+            ("smr_base_comforts", "smr_rested_buff", "Comforts of Home")
         };
+
+        public static readonly string[] Bottles = Bases.Select(b => b.Bottle).ToArray();
 
         public readonly Sprite[] IconsBeforeFrame;
 
@@ -34,6 +41,10 @@ namespace SimplerMeads.Tests
 
         // Bind gives the entry that the plug-in bound under that section and key.
         public static ConfigEntry<T> Setting<T>(string section, string key) => Config.Bind(section, key, default(T), null);
+
+        // A base's live recipe as the Ingredients setting writes it.
+        public static string Resources(string basePrefab) => string.Join(",", ObjectDB.instance.m_recipes
+            .Single(r => r.m_item == Item(basePrefab)).m_resources.Select(r => $"{r.m_resItem.name}:{r.m_amount}"));
 
         public static ItemDrop Item(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>();
 
